@@ -252,23 +252,49 @@ namespace MdbTcpip
             byte[] ramka = new byte[256];
             short sesja_recv=0;
             int loop = 0;
-            // Any result other than MDBTCP_NODATA ends the wait and returns 0, including
-            // MDBTCP_ERROR. An error reply therefore still reports success.
-            while (kanal.odbierz(ref ramka, ref sesja_recv) == (int)MDB_TCPIP_STATUS.MDBTCP_NODATA)
+            int i;
+            // Any result other than MDBTCP_NODATA ends the wait. A negative one, such as a
+            // device's exception reply, ends the call as MDBTCP_ERROR.
+            while ((i = kanal.odbierz(ref ramka, ref sesja_recv)) == (int)MDB_TCPIP_STATUS.MDBTCP_NODATA)
             {
                 Thread.Sleep(1000);
                 loop++;
                 if (loop >= 20)
                     return (int)MDB_TCPIP_STATUS.MDBTCP_TIMEOUT;
             }
+            if (i < 0) return (int)MDB_TCPIP_STATUS.MDBTCP_ERROR;
             return 0;
         }
 
         // Write single flag
         public int setModbusFlag(byte node, ushort address, bool value, ushort sesja)
         {
-            // Always returns MDBTCP_ERROR without sending anything.
-            return (int)MDB_TCPIP_STATUS.MDBTCP_ERROR;
+            if (!connected())
+                return (int)MDB_TCPIP_STATUS.MDBTCP_NO_CONNECTION;
+
+            byte[] frame = new byte[6];     // Ramka zapytania modbus
+            frame[0] = node;
+            frame[1] = 5;                   // write flag
+            frame[2] = (byte)(address / 256);
+            frame[3] = (byte)(address % 256);
+            frame[4] = (byte)(value ? 0xFF : 0x00);     // 0xFF00 on, 0x0000 off
+            frame[5] = 0;
+            kanal.wyslij(frame, (short) sesja);
+
+            byte[] ramka = new byte[256];
+            short sesja_recv=0;
+            int loop = 0;
+            int i;
+            // Same wait as setModbusReg.
+            while ((i = kanal.odbierz(ref ramka, ref sesja_recv)) == (int)MDB_TCPIP_STATUS.MDBTCP_NODATA)
+            {
+                Thread.Sleep(1000);
+                loop++;
+                if (loop >= 20)
+                    return (int)MDB_TCPIP_STATUS.MDBTCP_TIMEOUT;
+            }
+            if (i < 0) return (int)MDB_TCPIP_STATUS.MDBTCP_ERROR;
+            return 0;
         }
 
     }
