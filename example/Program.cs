@@ -37,7 +37,7 @@ namespace MdbTcpipExample
             for (int loop = 0; loop < 50 && mdb.IleOdebranych == 0; loop++)
                 Thread.Sleep(100);
             Console.WriteLine("IleOdebranych: " + mdb.IleOdebranych);
-            byte[] ramka = new byte[256];
+            byte[] ramka = null;    // receive puts the reply's data here
             short sesja = 0;
             Console.WriteLine("receive: " + mdb.receive(ref ramka, ref sesja) + " sesja " + sesja + " " + Show(ramka));
 
