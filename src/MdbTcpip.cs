@@ -101,16 +101,16 @@ namespace MdbTcpip
 
             byte[] ramka = new byte[256];
             short sesja_recv=0;
-            // Polls up to 20 times, one second apart, so it gives up after roughly 20 seconds. It
-            // takes whatever reply is first in the queue and does not compare sesja_recv with
-            // sesja.
+            // Polls up to 20 times, one second apart, so it gives up after roughly 20 seconds. A
+            // reply to another sesja, such as one that came after its own call timed out, is
+            // passed over.
             for (int loop = 0; loop < 20; loop++ )
             {
                 int i = kanal.odbierz(ref ramka, ref sesja_recv);
-                // MDBTCP_NODATA means keep waiting. Any other negative value ends the call as
-                // MDBTCP_ERROR.
-                if (i < 0 && i != (int) MDB_TCPIP_STATUS.MDBTCP_NODATA) return (int) MDB_TCPIP_STATUS.MDBTCP_ERROR;
-                if (i > 0) break;
+                // MDBTCP_NODATA means keep waiting. Any other negative value for this sesja ends
+                // the call as MDBTCP_ERROR.
+                if (i < 0 && i != (int) MDB_TCPIP_STATUS.MDBTCP_NODATA && sesja_recv == (short) sesja) return (int) MDB_TCPIP_STATUS.MDBTCP_ERROR;
+                if (i > 0 && sesja_recv == (short) sesja) break;
                 Thread.Sleep(1000);
                 if (loop + 1 >= 20)
                     return (int) MDB_TCPIP_STATUS.MDBTCP_TIMEOUT;
@@ -146,13 +146,12 @@ namespace MdbTcpip
 
             byte[] ramka = new byte[256];
             short sesja_recv=0;
-            // Same 20 × 1 s polling as getModbusRegs. A reply left over from an earlier request
-            // would be taken as this one's.
+            // Same 20 × 1 s polling as getModbusRegs, which passes over replies to another sesja.
             for (int loop = 0; loop < 20; loop++ )
             {
                 int i = kanal.odbierz(ref ramka, ref sesja_recv);
-                if (i < 0 && i != (int) MDB_TCPIP_STATUS.MDBTCP_NODATA) return (int) MDB_TCPIP_STATUS.MDBTCP_ERROR;
-                if (i > 0) break;
+                if (i < 0 && i != (int) MDB_TCPIP_STATUS.MDBTCP_NODATA && sesja_recv == (short) sesja) return (int) MDB_TCPIP_STATUS.MDBTCP_ERROR;
+                if (i > 0 && sesja_recv == (short) sesja) break;
                 Thread.Sleep(1000);
                 if (loop + 1 >= 20)
                     return (int) MDB_TCPIP_STATUS.MDBTCP_TIMEOUT;
@@ -188,8 +187,8 @@ namespace MdbTcpip
             for (int loop = 0; loop < 20; loop++ )
             {
                 int i = kanal.odbierz(ref ramka, ref sesja_recv);
-                if (i < 0 && i != (int)MDB_TCPIP_STATUS.MDBTCP_NODATA) return (int)MDB_TCPIP_STATUS.MDBTCP_ERROR;
-                if (i > 0) break;
+                if (i < 0 && i != (int)MDB_TCPIP_STATUS.MDBTCP_NODATA && sesja_recv == (short)sesja) return (int)MDB_TCPIP_STATUS.MDBTCP_ERROR;
+                if (i > 0 && sesja_recv == (short)sesja) break;
                 Thread.Sleep(1000);
                 if (loop + 1 >= 20)
                     return (int)MDB_TCPIP_STATUS.MDBTCP_TIMEOUT;
@@ -224,8 +223,8 @@ namespace MdbTcpip
             for (int loop = 0; loop < 20; loop++ )
             {
                 int i = kanal.odbierz(ref ramka, ref sesja_recv);
-                if (i < 0 && i != (int)MDB_TCPIP_STATUS.MDBTCP_NODATA) return (int)MDB_TCPIP_STATUS.MDBTCP_ERROR;
-                if (i > 0) break;
+                if (i < 0 && i != (int)MDB_TCPIP_STATUS.MDBTCP_NODATA && sesja_recv == (short)sesja) return (int)MDB_TCPIP_STATUS.MDBTCP_ERROR;
+                if (i > 0 && sesja_recv == (short)sesja) break;
                 Thread.Sleep(1000);
                 if (loop + 1 >= 20)
                     return (int)MDB_TCPIP_STATUS.MDBTCP_TIMEOUT;
@@ -253,9 +252,9 @@ namespace MdbTcpip
             short sesja_recv=0;
             int loop = 0;
             int i;
-            // Any result other than MDBTCP_NODATA ends the wait. A negative one, such as a
-            // device's exception reply, ends the call as MDBTCP_ERROR.
-            while ((i = kanal.odbierz(ref ramka, ref sesja_recv)) == (int)MDB_TCPIP_STATUS.MDBTCP_NODATA)
+            // A reply to this sesja ends the wait, and replies to another sesja are passed over. A
+            // negative result, such as a device's exception reply, ends the call as MDBTCP_ERROR.
+            while ((i = kanal.odbierz(ref ramka, ref sesja_recv)) == (int)MDB_TCPIP_STATUS.MDBTCP_NODATA || sesja_recv != (short) sesja)
             {
                 Thread.Sleep(1000);
                 loop++;
@@ -286,7 +285,7 @@ namespace MdbTcpip
             int loop = 0;
             int i;
             // Same wait as setModbusReg.
-            while ((i = kanal.odbierz(ref ramka, ref sesja_recv)) == (int)MDB_TCPIP_STATUS.MDBTCP_NODATA)
+            while ((i = kanal.odbierz(ref ramka, ref sesja_recv)) == (int)MDB_TCPIP_STATUS.MDBTCP_NODATA || sesja_recv != (short) sesja)
             {
                 Thread.Sleep(1000);
                 loop++;

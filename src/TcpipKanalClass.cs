@@ -89,20 +89,22 @@ namespace MdbTcpip
                     if (client.Connected == false)
                         throw new System.Exception();
 
-                    // Get the frame from the input and send it to the host
+                    // Get the frame from the input and send it to the host. With nothing to send, a
+                    // reply that came after its request's wait ended is read here.
                     byte[] frame = get2send();
-                    if (frame != null)
+                    NetworkStream ns = client.GetStream();
+                    if (frame != null || ns.DataAvailable)
                     {
-                        NetworkStream ns = client.GetStream();
                         // frame writing
-                        ns.Write(frame, 0, frame.Length);
+                        if (frame != null)
+                            ns.Write(frame, 0, frame.Length);
 
                         // receive a response from the host 
                         byte[] ramka = new byte[300];
                         // wait for a response 
                         int timeout=0;
                         // Waits up to about 5 seconds (50 × 100 ms) for the first reply bytes. If
-                        // none arrive, the request is dropped and no error is counted.
+                        // none arrive, the loop goes on and the reply is read when it comes.
                         while (ns.DataAvailable == false)
                         {
                             timeout++;
@@ -117,9 +119,20 @@ namespace MdbTcpip
                             // receive and test the a response 
                             try
                             {
-                                // One Read into 300 bytes is taken as one whole reply. A reply
-                                // split across TCP segments would be queued as separate frames.
-                                rozmiar = ns.Read(ramka, 0, ramka.Length);
+                                // The MBAP length field (bytes 4 and 5) counts the bytes after the
+                                // first 6, so reading goes on until the reply is whole, however
+                                // TCP splits it.
+                                rozmiar = 0;
+                                int dlugosc = 6;
+                                while (rozmiar < dlugosc)
+                                {
+                                    int n = ns.Read(ramka, rozmiar, dlugosc - rozmiar);
+                                    if (n == 0)
+                                        throw new System.Exception();
+                                    rozmiar += n;
+                                    if (rozmiar == 6)
+                                        dlugosc = 6 + ramka[4] * 256 + ramka[5];
+                                }
                             }
                             catch
                             {
@@ -206,7 +219,7 @@ namespace MdbTcpip
             byte[] frame = new byte[dane.Length + 6];
             // MBAP header layout: transaction id (sesja), protocol id 0, then the length of the
             // bytes that follow. For a 6-byte PDU the length field is 0x00 0x06.
-            frame[0] = (byte) (sesja / 256);
+            frame[0] = (byte) ((ushort) sesja / 256);
             frame[1] = (byte) (sesja % 256);
             frame[2] = 0;
             frame[3] = 0;

@@ -18,6 +18,8 @@ namespace ModbusDeviceStub
         public readonly ushort[] InputRegisters = new ushort[Size];
         public readonly bool[] Coils = new bool[Size];
         public readonly int Port;
+        public int Delay;       // ms the device waits before each reply
+        public int Pause;       // ms it waits between a reply's MBAP header and the rest
         private readonly TcpListener listener;
 
         // Starts listening on 127.0.0.1 at the port (0: a free one, read back from Port).
@@ -59,11 +61,12 @@ namespace ModbusDeviceStub
         }
 
         // Reads each request (MBAP header, then the PDU its length gives) and writes the reply in
-        // one piece.
+        // two pieces: the MBAP header, then the PDU.
         private void Serve(TcpClient client)
         {
             using (client)
             {
+                client.NoDelay = true;
                 NetworkStream ns = client.GetStream();
                 byte[] header = new byte[7];
                 try
@@ -85,7 +88,10 @@ namespace ModbusDeviceStub
                         reply[4] = (byte)((answer.Length + 1) / 256);
                         reply[5] = (byte)((answer.Length + 1) % 256);
                         answer.CopyTo(reply, 7);
-                        ns.Write(reply, 0, reply.Length);
+                        Thread.Sleep(Delay);
+                        ns.Write(reply, 0, 7);
+                        Thread.Sleep(Pause);
+                        ns.Write(reply, 7, reply.Length - 7);
                     }
                 }
                 catch (IOException)

@@ -69,14 +69,30 @@ namespace MdbTcpip.Tests
             device.HoldingRegisters[10] = 0x1234;
             device.HoldingRegisters[12] = 0xFFFF;
             Open();
-            Assert.Equal(OK, mdb.getModbusRegs(out ushort[] wynik, 1, 10, 3, 1));
+            // the reply to a raw request that nothing receives stands first in the queue
+            mdb.send(new byte[] { 1, 4, 0, 0, 0, 2 }, 9);
+            Assert.Equal(OK, mdb.getModbusRegs(out ushort[] wynik, 1, 10, 3, 40000));
             Assert.Equal(new ushort[] { 0x1234, 0, 0xFFFF }, wynik);
+        }
+
+        [Fact]
+        public void GetModbusRegsWaitsForASplitOrSlowReply()
+        {
+            device.HoldingRegisters[10] = 0x1234;
+            device.Pause = 500;
+            Open();
+            Assert.Equal(OK, mdb.getModbusRegs(out ushort[] wynik, 1, 10, 1, 1));
+            Assert.Equal(new ushort[] { 0x1234 }, wynik);
+            device.Delay = 6000;
+            Assert.Equal(OK, mdb.getModbusRegs(out wynik, 1, 10, 1, 2));
+            Assert.Equal(new ushort[] { 0x1234 }, wynik);
         }
 
         [Fact]
         public void GetModbusAnlInpReadsInputRegisters()
         {
             Open();
+            mdb.send(new byte[] { 1, 3, 0, 0, 0, 2 }, 9);
             Assert.Equal(OK, mdb.getModbusAnlInp(out ushort[] wynik, 1, 0, 3, 1));
             Assert.Equal(new ushort[] { 17, 0, 300 }, wynik);
         }
@@ -88,6 +104,7 @@ namespace MdbTcpip.Tests
             device.Coils[3] = true;
             device.Coils[9] = true;
             Open();
+            mdb.send(new byte[] { 1, 4, 0, 0, 0, 2 }, 9);
             Assert.Equal(2, mdb.getModbusFlags(out byte[] wynik, 1, 0, 10, 1));
             Assert.Equal(new byte[] { 0x09, 0x02 }, wynik);
         }
@@ -96,6 +113,7 @@ namespace MdbTcpip.Tests
         public void GetModbusFlagInpReadsDiscreteInputs()
         {
             Open();
+            mdb.send(new byte[] { 1, 4, 0, 0, 0, 2 }, 9);
             Assert.Equal(1, mdb.getModbusFlagInp(out byte[] wynik, 1, 0, 3, 1));
             Assert.Equal(new byte[] { 0x05 }, wynik);
         }
@@ -144,7 +162,9 @@ namespace MdbTcpip.Tests
         public void WritesOutsideTheDeviceTablesReturnError()
         {
             Open();
+            mdb.send(new byte[] { 1, 4, 0, 0, 0, 2 }, 8);
             Assert.Equal((int)MDB_TCPIP_STATUS.MDBTCP_ERROR, mdb.setModbusReg(1, ModbusDevice.Size, 1, 1));
+            mdb.send(new byte[] { 1, 4, 0, 0, 0, 2 }, 9);
             Assert.Equal((int)MDB_TCPIP_STATUS.MDBTCP_ERROR, mdb.setModbusFlag(1, ModbusDevice.Size, true, 2));
         }
     }
