@@ -32,7 +32,7 @@ namespace MdbTcpip
             // Thread with channel 
             Thread th = new Thread(kanal.komunikacja);
             th.Start();
-            return 0;
+            return (int) MDB_TCPIP_STATUS.MDBTCP_OK;
         }
 
         // Close the link.
@@ -124,7 +124,7 @@ namespace MdbTcpip
                 wynik[i] = (ushort)(ramka[i * 2] * 256 + ramka[i * 2 + 1]);
             }
 
-            return 0;
+            return (int) MDB_TCPIP_STATUS.MDBTCP_OK;
         }
 
 
@@ -163,7 +163,7 @@ namespace MdbTcpip
                 wynik[i] = (ushort)(ramka[i * 2] * 256 + ramka[i * 2 + 1]);
             }
 
-            return 0;
+            return (int) MDB_TCPIP_STATUS.MDBTCP_OK;
         }
 
         // Read a series of flag (coded in ramka as a series of bytes)
@@ -262,7 +262,7 @@ namespace MdbTcpip
                     return (int)MDB_TCPIP_STATUS.MDBTCP_TIMEOUT;
             }
             if (i < 0) return (int)MDB_TCPIP_STATUS.MDBTCP_ERROR;
-            return 0;
+            return (int)MDB_TCPIP_STATUS.MDBTCP_OK;
         }
 
         // Write single flag
@@ -293,7 +293,7 @@ namespace MdbTcpip
                     return (int)MDB_TCPIP_STATUS.MDBTCP_TIMEOUT;
             }
             if (i < 0) return (int)MDB_TCPIP_STATUS.MDBTCP_ERROR;
-            return 0;
+            return (int)MDB_TCPIP_STATUS.MDBTCP_OK;
         }
 
     }

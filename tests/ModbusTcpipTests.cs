@@ -29,7 +29,7 @@ namespace MdbTcpip.Tests
 
         private void Open()
         {
-            Assert.Equal(0, mdb.open("127.0.0.1", device.Port));
+            Assert.Equal(OK, mdb.open("127.0.0.1", device.Port));
             Assert.True(Wait(mdb.connected));
         }
 
@@ -146,7 +146,7 @@ namespace MdbTcpip.Tests
             wolny.Start();
             int port = ((IPEndPoint)wolny.LocalEndpoint).Port;
             wolny.Stop();
-            Assert.Equal(0, mdb.open("127.0.0.1", port));
+            Assert.Equal(OK, mdb.open("127.0.0.1", port));
             Assert.False(Wait(mdb.connected));
             Assert.Equal((int)MDB_TCPIP_STATUS.MDBTCP_NO_CONNECTION, mdb.getModbusRegs(out ushort[] wynik, 1, 0, 1, 1));
         }
