@@ -62,7 +62,7 @@ namespace MdbTcpip
             get { return kanal.IleDoWyslania(); }
         }
 
-        // Receive a frame from the input queue of the channel (recv-queue) file.
+        // Receive a frame from the input queue of the channel (recv-queue).
         public int receive(ref byte[] frame, ref short sesja)
         {
             // Returns the payload length, MDBTCP_NODATA when the queue is empty, or MDBTCP_ERROR
@@ -128,7 +128,7 @@ namespace MdbTcpip
         }
 
 
-        // read a series of anlalog input registers 
+        // read a series of analog input registers 
         public int getModbusAnlInp(out ushort[] wynik, byte node, ushort address, ushort cnt, ushort sesja)
         {
             wynik = null;

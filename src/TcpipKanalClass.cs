@@ -10,7 +10,7 @@ namespace MdbTcpip
     {
         TCP_NOT_INIC = 0,  // Channel not initiated 
         TCP_NO_LINK = 1,  // Channel initiated but not connected to the host 
-        TCP_LINKING = 2,  // Channel is during the process od connecting 
+        TCP_LINKING = 2,  // Channel is during the process of connecting 
         TCP_LINKED = 3  // Channel operational (connected to the host)
     }
 
@@ -21,7 +21,7 @@ namespace MdbTcpip
     public class TcpipKanalClass
     {
         // basic channel parameters 
-        private string ip;        // IP haosta
+        private string ip;        // IP hosta
         private int port;       // port
         private bool run;       // parameter controlling the operation of the channel
         private int errors;     // Counter of errors in communication
@@ -53,7 +53,7 @@ namespace MdbTcpip
             errors = 0;
         }
 
-        // Main communication loop run in thread. Gets the query from the input queue (sendue),
+        // Main communication loop run in thread. Gets the query from the input queue (send queue),
         // sends the query to the host and waits 
         // for the response. The response is put into the output queue.
         public void komunikacja()
